@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+
+using System.Configuration;
+using Solvivia.Framework.Data.Resources.Lang;
+using System.Reflection;
+
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Microsoft.Practices.EnterpriseLibrary.Common.Configuration;
+using Microsoft.Practices.EnterpriseLibrary.Data.Configuration;
+
+using Solvivia.Framework.Data.NHibernate;
+
+namespace Solvivia.Framework.Data
+{
+    /// <summary>
+    /// Builds HybridDatabase instances and caches them by alias and by the full name of the mapping
+    /// assembly, so each pair builds its NHibernate session factory only once.
+    /// </summary>
+    public class DbFactory
+    {
+        #region factory cache
+
+        private static Dictionary<string, Dictionary<string, HybridDatabase>> sm_configCache;
+        private static object sm_syncObject = new object();
+
+        private static Dictionary<string, Dictionary<string, HybridDatabase>> ConfigCache
+        {
+            get
+            {
+                if (sm_configCache == null)
+                {
+                    lock (sm_syncObject)
+                    {
+                        if (sm_configCache == null)
+                        {
+                            // The outer dictionary ignores case, so the aliases "Main" and "main"
+                            // share one entry.
+                            sm_configCache = new Dictionary<string, Dictionary<string, HybridDatabase>>(StringComparer.InvariantCultureIgnoreCase);
+                        }
+                    }
+                }
+
+                return sm_configCache;
+            }
+        }
+
+        #endregion
+
+        #region Public methods...
+        public static HybridDatabase CreateDatabase()
+        {
+            // GetCallingAssembly names the caller's assembly, not this library, as the one whose
+            // mappings are loaded and which keys the cache.
+            return CreateDatabase("", Assembly.GetCallingAssembly());
+        }
+
+        public static HybridDatabase CreateDatabase(Assembly assembly)
+        {
+            // The alias comes from DefaultDatabase in the Enterprise Library dataConfiguration
+            // section. A missing section throws.
+            DatabaseSettings settings 
+                = ConfigurationManager.GetSection("dataConfiguration") as DatabaseSettings;
+
+            if (settings == null)
+            {
+                throw new ConfigurationErrorsException(DataResources.Config_NoDefaultConnString);
+            }
+
+            string alias = settings.DefaultDatabase;
+            
+            return CreateDatabase(alias, assembly);
+        }
+
+        public static HybridDatabase CreateDatabase(string alias)
+        {
+            return CreateDatabase(alias, Assembly.GetCallingAssembly());
+        }
+
+        public static HybridDatabase CreateDatabase(string alias, Assembly assembly)
+        {
+            return CreateDatabase(alias, assembly, new SystemConfigurationSource());
+        }
+
+        public static HybridDatabase CreateDatabase(string alias, IConfigurationSource source)
+        {
+            return CreateDatabase(alias, Assembly.GetCallingAssembly(), source);
+        }
+
+        public static HybridDatabase CreateDatabase(string alias, Assembly assembly, IConfigurationSource source)
+        {
+            bool foundInCache;
+            HybridDatabase result = CheckCache(alias, assembly.FullName, out foundInCache);
+
+            // A cache hit returns the same shared instance to every caller.
+            if (foundInCache)
+            {
+                return result;
+            }
+
+            // The ORM configuration and the Enterprise Library database are built from the same
+            // alias, so entity calls and classic SQL use one connection entry.
+            Solvivia.Framework.Data.NHibernate.NHibernateDbProvider nHibernateDbProvider = new Solvivia.Framework.Data.NHibernate.NHibernateDbProvider(
+                NHibernateConfig.CreateConfig(alias, assembly,source)
+            );
+
+            Database sqlDatabase = DatabaseFactory.CreateDatabase(alias, source);
+
+            result = new HybridDatabase(sqlDatabase, nHibernateDbProvider);
+
+            AddTofactoryCache(alias, assembly, result);
+
+            return result;
+        }
+
+        private static void AddTofactoryCache(string alias, Assembly assembly, object result)
+        {
+            if (!ConfigCache.ContainsKey(alias))
+            {
+                ConfigCache.Add(alias, new Dictionary<string, HybridDatabase>());
+            }
+
+            if (!ConfigCache[alias].ContainsKey(assembly.FullName))
+            {
+                ConfigCache[alias] = new Dictionary<string, HybridDatabase>();
+            }
+
+            ConfigCache[alias].Add(assembly.FullName, (HybridDatabase)result);
+        }
+
+        private static HybridDatabase CheckCache(string alias, string assemblyName, out bool foundInCache)
+        {
+            HybridDatabase result = null;
+            if (ConfigCache.ContainsKey(alias))
+            {
+                ConfigCache[alias].TryGetValue(assemblyName, out result);
+            }
+            // A stored null counts as a miss.
+            foundInCache = result != null;
+            return result;
+        }
+        #endregion 
+    }
+}
