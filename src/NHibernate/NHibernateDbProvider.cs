@@ -32,7 +32,7 @@ namespace Solvivia.Framework.Data.NHibernate
 
         public ISession OpenNewSession(IDbConnection connection)
         {
-            return m_sessionFactory.OpenSession(connection, new DefaultInterceptor());
+            return m_sessionFactory.OpenSession((System.Data.Common.DbConnection)connection, new DefaultInterceptor());
         }
     }
 }
