@@ -80,7 +80,7 @@ namespace Solvivia.Framework.Data
 			
 		}
 
-        internal virtual ISession Session
+        protected internal virtual ISession Session
         {
             get { return m_session; }
         }
