@@ -52,7 +52,7 @@ namespace Solvivia.Framework.Data
         {
             // GetCallingAssembly names the caller's assembly, not this library, as the one whose
             // mappings are loaded and which keys the cache.
-            return CreateDatabase("", Assembly.GetCallingAssembly());
+            return CreateDatabase(Assembly.GetCallingAssembly());
         }
 
         public static HybridDatabase CreateDatabase(Assembly assembly)
@@ -118,11 +118,6 @@ namespace Solvivia.Framework.Data
             if (!ConfigCache.ContainsKey(alias))
             {
                 ConfigCache.Add(alias, new Dictionary<string, HybridDatabase>());
-            }
-
-            if (!ConfigCache[alias].ContainsKey(assembly.FullName))
-            {
-                ConfigCache[alias] = new Dictionary<string, HybridDatabase>();
             }
 
             ConfigCache[alias].Add(assembly.FullName, (HybridDatabase)result);

@@ -101,7 +101,7 @@ namespace Solvivia.Framework.Data.NHibernate
                 connString = new EncryptedConnectionString(_connectionStringSettings.ConnectionString).ToString();
             }
 
-            result.Properties.Add("hibernate.connection.connection_string", connString);
+            result.Properties.Add("connection.connection_string", connString);
 
             if (!string.IsNullOrEmpty(_connectionStringSettings.ProviderName))
             {
@@ -112,13 +112,13 @@ namespace Solvivia.Framework.Data.NHibernate
                 // string's name.
                 if (provider.Equals("System.Data.SqlClient", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    result.Properties.Add("hibernate.dialect", "NHibernate.Dialect.MsSql2005Dialect");
-                    result.Properties.Add("hibernate.connection.driver_class", "NHibernate.Driver.SqlClientDriver");
+                    result.Properties.Add("dialect", "NHibernate.Dialect.MsSql2005Dialect");
+                    result.Properties.Add("connection.driver_class", "NHibernate.Driver.SqlClientDriver");
                 }
                 else if (provider.Equals("System.Data.OracleClient", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    result.Properties.Add("hibernate.dialect", "NHibernate.Dialect.OracleDialect");
-                    result.Properties.Add("hibernate.connection.driver_class", "NHibernate.Driver.OracleClientDriver");
+                    result.Properties.Add("dialect", "NHibernate.Dialect.OracleDialect");
+                    result.Properties.Add("connection.driver_class", "NHibernate.Driver.OracleClientDriver");
                 }
                 else
                 {
@@ -131,7 +131,7 @@ namespace Solvivia.Framework.Data.NHibernate
             }
 
             // DriverConnectionProvider opens connections from the connection string set above.
-            result.Properties.Add("hibernate.connection.provider", "NHibernate.Connection.DriverConnectionProvider");
+            result.Properties.Add("connection.provider", "NHibernate.Connection.DriverConnectionProvider");
 
             // Loads the NHibernate mapping files embedded in this assembly, so entities must be
             // mapped there.

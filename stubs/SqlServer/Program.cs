@@ -53,9 +53,8 @@ namespace SqlServerStandIn
             m_client = client;
             m_net = client.GetStream();
             w = new BinaryWriter(m_out, Encoding.Unicode);
-            m_db = new SqliteConnection("Data Source=" + database);
+            m_db = new SqliteConnection("Data Source=" + database + ";Journal Mode=WAL");
             m_db.Open();
-            Exec("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=10000;");
         }
 
         public void Run()
