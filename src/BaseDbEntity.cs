@@ -29,11 +29,13 @@ namespace Solvivia.Framework.Data
             {
                 string exs = ex.Message;
 
+                session.Evict(this);
                 session.Update(this);
                 session.Flush();
             }
             catch (HibernateException hex)
             {
+                session.Evict(this);
                 session.Update(this);
                 session.Flush();
             }
@@ -48,11 +50,13 @@ namespace Solvivia.Framework.Data
             }
             catch (ADOException aex)
             {
+                session.Evict(this);
                 session.Save(this);
                 session.Flush();
             }
             catch (HibernateException hex)
             {
+                session.Evict(this);
                 session.Save(this);
                 session.Flush();
             }

@@ -117,7 +117,7 @@ namespace Solvivia.Framework.Data.NHibernate
                 }
                 else if (provider.Equals("System.Data.OracleClient", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    result.Properties.Add("dialect", "NHibernate.Dialect.OracleDialect");
+                    result.Properties.Add("dialect", "NHibernate.Dialect.Oracle8iDialect");
                     result.Properties.Add("connection.driver_class", "NHibernate.Driver.OracleClientDriver");
                 }
                 else
