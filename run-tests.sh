@@ -8,5 +8,6 @@ dotnet build stubs/SqlServer/SqlServer.csproj -v q -nologo
 DB=$(mktemp -d)/test.db
 mono stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe "$PORT" "$DB" &
 SERVER=$!
+sleep 1
 trap 'kill $SERVER; rm -rf "$(dirname "$DB")"' EXIT
 dotnet test tests/Solvivia.Framework.Data.Tests.csproj "$@"
