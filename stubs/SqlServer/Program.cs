@@ -82,7 +82,10 @@ namespace SqlServerStandIn
                     Send();
                 }
             }
-            catch (IOException) { }
+            catch (Exception ex)
+            {
+                if (!(ex is IOException)) Console.WriteLine(ex);
+            }
             finally
             {
                 m_db.Dispose();
@@ -336,7 +339,7 @@ namespace SqlServerStandIn
                 long changes = TotalChanges() - before;
                 Done(done, (ushort)(last | (results ? 0 : 0x10)), 0, changes);
             }
-            catch (Exception ex) when (ex is SqliteException || ex is NotSupportedException)
+            catch (Exception ex)
             {
                 Error(ex.Message);
                 Done(done, (ushort)(last | 0x02), 0, 0);
