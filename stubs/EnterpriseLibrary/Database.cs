@@ -1,6 +1,7 @@
 // Stand-in for Enterprise Library's Data Access Block (Database, DatabaseFactory): only the
 // members that Solvivia.Framework.Data calls, written from those callers, on ADO.NET's
 // provider factories.
+using System;
 using System.Configuration;
 using System.Data;
 using System.Data.Common;
@@ -59,7 +60,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             parameter.ParameterName = name;
             parameter.DbType = dbType;
             parameter.Direction = ParameterDirection.Input;
-            parameter.Value = value ?? System.DBNull.Value;
+            parameter.Value = value ?? DBNull.Value;
             command.Parameters.Add(parameter);
         }
 
@@ -70,30 +71,22 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public int ExecuteNonQuery(DbCommand command)
         {
-            using (DbConnection connection = Open(command))
-            {
-                return command.ExecuteNonQuery();
-            }
+            return OnOwnConnection(command, command.ExecuteNonQuery);
         }
 
         public int ExecuteNonQuery(DbCommand command, DbTransaction transaction)
         {
-            OnTransaction(command, transaction);
-            return command.ExecuteNonQuery();
+            return OnTransaction(command, transaction).ExecuteNonQuery();
         }
 
         public object ExecuteScalar(DbCommand command)
         {
-            using (DbConnection connection = Open(command))
-            {
-                return command.ExecuteScalar();
-            }
+            return OnOwnConnection(command, command.ExecuteScalar);
         }
 
         public object ExecuteScalar(DbCommand command, DbTransaction transaction)
         {
-            OnTransaction(command, transaction);
-            return command.ExecuteScalar();
+            return OnTransaction(command, transaction).ExecuteScalar();
         }
 
         public object ExecuteScalar(CommandType commandType, string commandText)
@@ -103,14 +96,16 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public DataSet ExecuteDataSet(DbCommand command)
         {
-            DataSet dataSet = new DataSet();
-            using (DbConnection connection = Open(command))
-            using (DbDataAdapter adapter = GetDataAdapter())
+            return OnOwnConnection(command, () =>
             {
-                adapter.SelectCommand = command;
-                adapter.Fill(dataSet);
-            }
-            return dataSet;
+                DataSet dataSet = new DataSet();
+                using (DbDataAdapter adapter = GetDataAdapter())
+                {
+                    adapter.SelectCommand = command;
+                    adapter.Fill(dataSet);
+                }
+                return dataSet;
+            });
         }
 
         public DataSet ExecuteDataSet(CommandType commandType, string commandText)
@@ -125,17 +120,22 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return command;
         }
 
-        private DbConnection Open(DbCommand command)
+        /// <summary>Runs execute on a new connection that is opened for it and closed after it.</summary>
+        private T OnOwnConnection<T>(DbCommand command, Func<T> execute)
         {
-            command.Connection = CreateConnection();
-            command.Connection.Open();
-            return command.Connection;
+            using (DbConnection connection = CreateConnection())
+            {
+                command.Connection = connection;
+                connection.Open();
+                return execute();
+            }
         }
 
-        private static void OnTransaction(DbCommand command, DbTransaction transaction)
+        private static DbCommand OnTransaction(DbCommand command, DbTransaction transaction)
         {
             command.Connection = transaction.Connection;
             command.Transaction = transaction;
+            return command;
         }
     }
 }

@@ -442,7 +442,7 @@ namespace SqlServerStandIn
                 w.Write(FixedSize[(int)kind]);
                 return;
             }
-            // Large values use the chunked (max) form.
+            // Every string and binary column uses the chunked (max) form, whatever its values' length.
             w.Write((byte)(kind == Kind.NVarChar ? 0xE7 : 0xA5));
             w.Write((ushort)0xFFFF);
             if (kind == Kind.NVarChar) w.Write(Collation);
