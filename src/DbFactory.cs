@@ -115,20 +115,27 @@ namespace Solvivia.Framework.Data
 
         private static void AddTofactoryCache(string alias, Assembly assembly, object result)
         {
-            if (!ConfigCache.ContainsKey(alias))
+            lock (sm_syncObject)
             {
-                ConfigCache.Add(alias, new Dictionary<string, HybridDatabase>());
-            }
+                if (!ConfigCache.ContainsKey(alias))
+                {
+                    ConfigCache.Add(alias, new Dictionary<string, HybridDatabase>());
+                }
 
-            ConfigCache[alias].Add(assembly.FullName, (HybridDatabase)result);
+                // Two callers that missed the cache together both get here; the later one is kept.
+                ConfigCache[alias][assembly.FullName] = (HybridDatabase)result;
+            }
         }
 
         private static HybridDatabase CheckCache(string alias, string assemblyName, out bool foundInCache)
         {
             HybridDatabase result = null;
-            if (ConfigCache.ContainsKey(alias))
+            lock (sm_syncObject)
             {
-                ConfigCache[alias].TryGetValue(assemblyName, out result);
+                if (ConfigCache.ContainsKey(alias))
+                {
+                    ConfigCache[alias].TryGetValue(assemblyName, out result);
+                }
             }
             // A stored null counts as a miss.
             foundInCache = result != null;

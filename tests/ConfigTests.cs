@@ -28,9 +28,13 @@ namespace Solvivia.Framework.Data.Tests
         [InlineData("UnknownProvider", "Belirtilen connection string'ler için provider bilinmiyor: UnknownProvider")]
         public void ConfigErrorsThrowWithTheirResourceMessage(string alias, string message)
         {
-            ConfigurationErrorsException ex = Assert.Throws<ConfigurationErrorsException>(() => DbFactory.CreateDatabase(alias));
+            // A second call must throw the same, not find a half-built configuration in the cache.
+            for (int call = 0; call < 2; call++)
+            {
+                ConfigurationErrorsException ex = Assert.Throws<ConfigurationErrorsException>(() => DbFactory.CreateDatabase(alias));
 
-            Assert.Equal(message, ex.Message);
+                Assert.Equal(message, ex.Message);
+            }
         }
     }
 }

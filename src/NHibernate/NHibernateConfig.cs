@@ -77,8 +77,8 @@ namespace Solvivia.Framework.Data.NHibernate
         {
             bool foundInCache;
 
-            // On a miss, CheckCache has already stored a new, empty Configuration. The object
-            // filled below is that cached instance.
+            // On a miss, CheckCache returns a new, empty Configuration. It is filled below and
+            // stored only once it is complete.
             global::NHibernate.Cfg.Configuration result = CheckCache(alias, assembly.FullName, out foundInCache);
 
             if (foundInCache)
@@ -137,12 +137,18 @@ namespace Solvivia.Framework.Data.NHibernate
             // mapped there.
             result.AddAssembly(assembly);
 
+            lock (sm_syncObject)
+            {
+                ConfigCache[alias] = new Dictionary<string, global::NHibernate.Cfg.Configuration>();
+                ConfigCache[alias].Add(assembly.FullName, result);
+            }
+
             return result;
         }
 
         /// <summary>
         /// foundInCache is true only when an existing Configuration was found. Otherwise a new one
-        /// is created and stored under the alias.
+        /// is created; CreateConfig stores it once it is filled.
         /// </summary>
         private static global::NHibernate.Cfg.Configuration CheckCache(string alias, string assemblyName, out bool foundInCache)
         {
@@ -150,17 +156,17 @@ namespace Solvivia.Framework.Data.NHibernate
 
             global::NHibernate.Cfg.Configuration result = null;
 
-            if (ConfigCache.ContainsKey(alias))
+            lock (sm_syncObject)
             {
-                ConfigCache[alias].TryGetValue(assemblyName, out result);
+                if (ConfigCache.ContainsKey(alias))
+                {
+                    ConfigCache[alias].TryGetValue(assemblyName, out result);
+                }
             }
 
             if (result == null)
             {
                 result = new global::NHibernate.Cfg.Configuration();
-
-                ConfigCache[alias] = new Dictionary<string, global::NHibernate.Cfg.Configuration>();
-                ConfigCache[alias].Add(assemblyName, result);
             }
             else
             {
