@@ -11,6 +11,7 @@ using System.Data.SqlClient;
 using System.Data.OracleClient;
 using System.Data.Common;
 using System.Data.OleDb;
+using System.Runtime.CompilerServices;
 using Solvivia.Framework.Data.Exceptions;
 using Solvivia.Framework.Data.NHibernate;
 
@@ -26,10 +27,10 @@ namespace Solvivia.Framework.Data
         internal NHibernateDbProvider m_nHibernateDbProvider;
 
         /// <summary>
-        /// Maps a DataTable's hash code to the command that filled it, so UpdateDatatable can
-        /// derive insert, update and delete commands.
+        /// Maps each DataTable to the command that filled it, so UpdateDatatable can derive insert,
+        /// update and delete commands. An entry goes when its table is collected.
         /// </summary>
-        private Dictionary<string, DbCommand> m_selectCommandCache = new Dictionary<string, DbCommand>(); 
+        private ConditionalWeakTable<DataTable, DbCommand> m_selectCommandCache = new ConditionalWeakTable<DataTable, DbCommand>(); 
 	
         private static object sm_syncObject = new object();
 
@@ -55,7 +56,8 @@ namespace Solvivia.Framework.Data
         #region sql database commands
 
         /// <summary>
-        /// Returns a command on its own open connection. Nothing here closes that connection.
+        /// Returns a command on its own open connection. The execute methods below close that
+        /// connection and run the command on a connection of their own.
         /// </summary>
         public DbCommand GetSqlStringCommand(string query)
         {
@@ -124,6 +126,7 @@ namespace Solvivia.Framework.Data
                 }
                 else
                 {
+                    CloseOwnConnection(command);
                     return m_sqlDatabase.ExecuteNonQuery(command);
                 }
             }
@@ -159,6 +162,7 @@ namespace Solvivia.Framework.Data
                 }
                 else
                 {
+                    CloseOwnConnection(cmd);
                     return m_sqlDatabase.ExecuteScalar(cmd);
                 }
             }
@@ -193,14 +197,23 @@ namespace Solvivia.Framework.Data
             {
                 using (DbDataAdapter adapter = m_sqlDatabase.GetDataAdapter())
                 {
-                    // A fresh connection replaces any connection the command had. Fill opens it if
-                    // it is closed.
-                    selectCommand.Connection = m_sqlDatabase.CreateConnection();
+                    // Outside a transaction, a fresh connection replaces the one the command had,
+                    // which is closed first. Fill opens it if it is closed. In a transaction the
+                    // command keeps the transaction's connection, which stays open.
+                    bool ownConnection = selectCommand.Transaction == null;
+                    if (ownConnection)
+                    {
+                        CloseOwnConnection(selectCommand);
+                        selectCommand.Connection = m_sqlDatabase.CreateConnection();
+                    }
 
                     ((IDbDataAdapter)adapter).SelectCommand = selectCommand;
 
                     adapter.Fill(dataTable);
-                    selectCommand.Connection.Close();
+                    if (ownConnection)
+                    {
+                        selectCommand.Connection.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -210,7 +223,7 @@ namespace Solvivia.Framework.Data
 
             // Reached only on success, because HandleException always throws. UpdateDatatable must
             // receive this same DataTable instance to find the command.
-            m_selectCommandCache[dataTable.GetHashCode().ToString()] = selectCommand;
+            m_selectCommandCache.Add(dataTable, selectCommand);
 
             return dataTable;
         }
@@ -219,7 +232,15 @@ namespace Solvivia.Framework.Data
         {
             try
             {
-                return m_sqlDatabase.ExecuteDataSet(command);
+                if (command.Transaction != null)
+                {
+                    return m_sqlDatabase.ExecuteDataSet(command, command.Transaction);
+                }
+                else
+                {
+                    CloseOwnConnection(command);
+                    return m_sqlDatabase.ExecuteDataSet(command);
+                }
             }
             catch (Exception ex)
             {
@@ -246,7 +267,8 @@ namespace Solvivia.Framework.Data
         public virtual void UpdateDatatable(DataTable dataTable)
         {
             // Only tables filled by ExecuteDatatable on this instance can be updated.
-            if(!m_selectCommandCache.ContainsKey(dataTable.GetHashCode().ToString()))
+            DbCommand selectCommand;
+            if(!m_selectCommandCache.TryGetValue(dataTable, out selectCommand))
             {
                 throw new InvalidOperationException(
                     Resources.Lang.DataResources.HybridDb_NoSelectForUpdate
@@ -262,8 +284,11 @@ namespace Solvivia.Framework.Data
 
                 using (DbDataAdapter adapter = m_sqlDatabase.GetDataAdapter())
                 {
-                    DbCommand selectCommand = m_selectCommandCache[dataTable.GetHashCode().ToString()];
-                    selectCommand.Connection = m_sqlDatabase.CreateConnection();
+                    // A table filled in a transaction is written back on the transaction's connection.
+                    if (selectCommand.Transaction == null)
+                    {
+                        selectCommand.Connection = m_sqlDatabase.CreateConnection();
+                    }
 
                     // The builder reads the adapter's SelectCommand when the Get*Command calls
                     // run, so SelectCommand must be set before them. The select must return a key
@@ -280,7 +305,7 @@ namespace Solvivia.Framework.Data
             }
             catch (Exception ex)
             {
-                HandleException(ex, m_selectCommandCache[dataTable.GetHashCode().ToString()].CommandText);
+                HandleException(ex, selectCommand.CommandText);
             }
         }
 
@@ -304,6 +329,18 @@ namespace Solvivia.Framework.Data
             else
             {
                 throw new InvalidOperationException("");
+            }
+        }
+
+        /// <summary>
+        /// Closes the connection GetSqlStringCommand opened, before Database runs the command on a
+        /// connection of its own.
+        /// </summary>
+        private static void CloseOwnConnection(DbCommand command)
+        {
+            if (command.Connection != null)
+            {
+                command.Connection.Close();
             }
         }
         #endregion
@@ -440,13 +477,11 @@ namespace Solvivia.Framework.Data
         /// </summary>
         public T LoadEntityByID<T>(object id) where T:BaseDbEntity
         {
+            ISession session = (ISession)OpenSession();
+
             try
             {
-                ISession session = (ISession)OpenSession();
-
                 T entity = (T)session.Get<T>(id);
-
-                session.Close();
 
                 return entity;
             }
@@ -455,19 +490,27 @@ namespace Solvivia.Framework.Data
                 HandleException(ex, "");
                 throw;
             }
+            finally
+            {
+                session.Close();
+            }
         }
 
         public void Refresh(BaseDbEntity entity)
         {
+            ISession session = OpenSession();
+
             try
             {
-                ISession session = OpenSession();
                 session.Refresh(entity);
-                session.Close();
             }
             catch (Exception ex)
             {
                 HandleException(ex, "");
+            }
+            finally
+            {
+                session.Close();
             }
         }
 
@@ -477,10 +520,10 @@ namespace Solvivia.Framework.Data
         /// </summary>
         public IList<T> Select<T>(string selectCommand, params object[] parameters) where T : BaseDbEntity
         {
+            ISession session = OpenSession();
+
             try
             {
-                ISession session = OpenSession();
-
                 IQuery query = session.CreateSQLQuery(selectCommand).AddEntity(typeof(T));
 
                 for (int index = 0; index < parameters.Length; index++)
@@ -490,8 +533,6 @@ namespace Solvivia.Framework.Data
 
                 IList<T> rows = query.List<T>();
 
-                session.Close();
-
                 return rows;
             }
             catch (Exception ex)
@@ -499,6 +540,10 @@ namespace Solvivia.Framework.Data
                 HandleException(ex, selectCommand);
 
                 throw ex;
+            }
+            finally
+            {
+                session.Close();
             }
 
         }
@@ -612,8 +657,8 @@ namespace Solvivia.Framework.Data
         }
 
         /// <summary>
-        /// Exceptions from commit or rollback are caught and discarded. Neither method closes the
-        /// session or the connection.
+        /// A failed commit throws; exceptions from rollback are caught and discarded. Neither method
+        /// closes the session or the connection.
         /// </summary>
         public void Commit()
         {
@@ -630,6 +675,7 @@ namespace Solvivia.Framework.Data
             }
             catch
             {
+                throw;
             }
         }
 

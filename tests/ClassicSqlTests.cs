@@ -81,10 +81,36 @@ namespace Solvivia.Framework.Data.Tests
             {
                 SolviviaTransaction trans = db.BeginTransaction(TransactionType.SqlTransaction);
                 Assert.Equal(1, db.ExecuteNonQuery(db.GetSqlStringCommand("INSERT INTO Trans (Id, Name) VALUES (" + (commit ? 1 : 2) + ", 't')", trans)));
-                Assert.Equal(commit ? 1 : 2, Count("Trans", trans));
+                Assert.Equal(commit ? 1 : 3, Count("Trans", trans));
+                DbCommand select = db.GetSqlStringCommand("SELECT Id, Name FROM Trans", trans);
+                Assert.Equal(commit ? 1 : 3, db.ExecuteDataSet(select).Tables[0].Rows.Count);
+                DataTable table = db.ExecuteDatatable(select);
+                table.Rows.Add(commit ? 11 : 12, "u");
+                db.UpdateDatatable(table);
+                Assert.Equal(commit ? 2 : 4, Count("Trans", trans));
                 if (commit) trans.Commit(); else trans.Rollback();
             }
-            Assert.Equal(1, Count("Trans"));
+            Assert.Equal(2, Count("Trans"));
+
+            // The server ends the transaction, so the commit fails and must say so.
+            SolviviaTransaction ended = db.BeginTransaction(TransactionType.SqlTransaction);
+            db.ExecuteNonQuery(db.GetSqlStringCommand("INSERT INTO Trans (Id, Name) VALUES (3, 't')", ended));
+            db.ExecuteNonQuery(db.GetSqlStringCommand("ROLLBACK", ended));
+            Assert.ThrowsAny<Exception>(() => ended.Commit());
+            Assert.Equal(2, Count("Trans"));
+        }
+
+        [Fact]
+        public void CommandsGiveBackTheConnectionGetSqlStringCommandOpened()
+        {
+            // SmallPool allows one pooled connection, so any connection left open blocks the next.
+            HybridDatabase small = DbFactory.CreateDatabase("SmallPool");
+            const string query = "SELECT 1";
+
+            Assert.Equal(-1, small.ExecuteNonQuery(small.GetSqlStringCommand(query)));
+            Assert.Equal(1L, Convert.ToInt64(small.ExecuteScalar(small.GetSqlStringCommand(query))));
+            Assert.Equal(1, small.ExecuteDatatable(small.GetSqlStringCommand(query)).Rows.Count);
+            Assert.Equal(1, small.ExecuteDataSet(small.GetSqlStringCommand(query)).Tables[0].Rows.Count);
         }
 
         [Fact]

@@ -96,16 +96,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public DataSet ExecuteDataSet(DbCommand command)
         {
-            return OnOwnConnection(command, () =>
-            {
-                DataSet dataSet = new DataSet();
-                using (DbDataAdapter adapter = GetDataAdapter())
-                {
-                    adapter.SelectCommand = command;
-                    adapter.Fill(dataSet);
-                }
-                return dataSet;
-            });
+            return OnOwnConnection(command, () => Fill(command));
+        }
+
+        public DataSet ExecuteDataSet(DbCommand command, DbTransaction transaction)
+        {
+            return Fill(OnTransaction(command, transaction));
         }
 
         public DataSet ExecuteDataSet(CommandType commandType, string commandText)
@@ -118,6 +114,17 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             DbCommand command = GetSqlStringCommand(commandText);
             command.CommandType = commandType;
             return command;
+        }
+
+        private DataSet Fill(DbCommand command)
+        {
+            DataSet dataSet = new DataSet();
+            using (DbDataAdapter adapter = GetDataAdapter())
+            {
+                adapter.SelectCommand = command;
+                adapter.Fill(dataSet);
+            }
+            return dataSet;
         }
 
         /// <summary>Runs execute on a new connection that is opened for it and closed after it.</summary>
