@@ -15,7 +15,22 @@ namespace Solvivia.Framework.Data.Exceptions
         SerializationInfo info,
         StreamingContext context)
             : base(info, context)
-        { }
+        {
+            ExceptionSource = (DbExceptionSource)info.GetValue("ExceptionSource", typeof(DbExceptionSource));
+            Query = info.GetString("Query");
+            UygulamaID = info.GetInt32("UygulamaID");
+            EkBilgi = info.GetString("EkBilgi");
+        }
+
+        [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("ExceptionSource", ExceptionSource);
+            info.AddValue("Query", Query);
+            info.AddValue("UygulamaID", UygulamaID);
+            info.AddValue("EkBilgi", EkBilgi);
+        }
 
         /// <summary>
         /// Query holds the SQL that failed. For NHibernate errors it is the generated SQL when
