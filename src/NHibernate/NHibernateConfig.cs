@@ -122,12 +122,12 @@ namespace Solvivia.Framework.Data.NHibernate
                 }
                 else
                 {
-                    throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHbiernateUnknownDialect, _connectionStringSettings.Name));
+                    throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHibernateUnknownDialect, _connectionStringSettings.Name));
                 }
             }
             else
             {
-                throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHbiernateNoDialect, _connectionStringSettings.Name));
+                throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHibernateNoDialect, _connectionStringSettings.Name));
             }
 
             // DriverConnectionProvider opens connections from the connection string set above.

@@ -50,18 +50,18 @@ namespace Solvivia.Framework.Data.Resources.Lang {
         /// <summary>
         ///   Looks up a localized string similar to Belirtilen connection string&apos;ler için provider belirlenmemiş: {0}.
         /// </summary>
-        internal static string Config_NHbiernateNoDialect {
+        internal static string Config_NHibernateNoDialect {
             get {
-                return ResourceManager.GetString("Config_NHbiernateNoDialect", resourceCulture);
+                return ResourceManager.GetString("Config_NHibernateNoDialect", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to Belirtilen connection string&apos;ler için provider bilinmiyor: {0}.
         /// </summary>
-        internal static string Config_NHbiernateUnknownDialect {
+        internal static string Config_NHibernateUnknownDialect {
             get {
-                return ResourceManager.GetString("Config_NHbiernateUnknownDialect", resourceCulture);
+                return ResourceManager.GetString("Config_NHibernateUnknownDialect", resourceCulture);
             }
         }
         
