@@ -21,27 +21,27 @@ namespace Solvivia.Framework.Data
     {
         #region factory cache
 
-        private static Dictionary<string, Dictionary<string, HybridDatabase>> sm_configCache;
+        private static Dictionary<string, Dictionary<string, HybridDatabase>> sm_factoryCache;
         private static object sm_syncObject = new object();
 
-        private static Dictionary<string, Dictionary<string, HybridDatabase>> ConfigCache
+        private static Dictionary<string, Dictionary<string, HybridDatabase>> FactoryCache
         {
             get
             {
-                if (sm_configCache == null)
+                if (sm_factoryCache == null)
                 {
                     lock (sm_syncObject)
                     {
-                        if (sm_configCache == null)
+                        if (sm_factoryCache == null)
                         {
                             // The outer dictionary ignores case, so the aliases "Main" and "main"
                             // share one entry.
-                            sm_configCache = new Dictionary<string, Dictionary<string, HybridDatabase>>(StringComparer.InvariantCultureIgnoreCase);
+                            sm_factoryCache = new Dictionary<string, Dictionary<string, HybridDatabase>>(StringComparer.InvariantCultureIgnoreCase);
                         }
                     }
                 }
 
-                return sm_configCache;
+                return sm_factoryCache;
             }
         }
 
@@ -100,7 +100,7 @@ namespace Solvivia.Framework.Data
 
             // The ORM configuration and the Enterprise Library database are built from the same
             // alias, so entity calls and classic SQL use one connection entry.
-            Solvivia.Framework.Data.NHibernate.NHibernateDbProvider nHibernateDbProvider = new Solvivia.Framework.Data.NHibernate.NHibernateDbProvider(
+            NHibernateDbProvider nHibernateDbProvider = new NHibernateDbProvider(
                 NHibernateConfig.CreateConfig(alias, assembly,source)
             );
 
@@ -108,22 +108,22 @@ namespace Solvivia.Framework.Data
 
             result = new HybridDatabase(sqlDatabase, nHibernateDbProvider);
 
-            AddTofactoryCache(alias, assembly, result);
+            AddToFactoryCache(alias, assembly, result);
 
             return result;
         }
 
-        private static void AddTofactoryCache(string alias, Assembly assembly, object result)
+        private static void AddToFactoryCache(string alias, Assembly assembly, HybridDatabase result)
         {
             lock (sm_syncObject)
             {
-                if (!ConfigCache.ContainsKey(alias))
+                if (!FactoryCache.ContainsKey(alias))
                 {
-                    ConfigCache.Add(alias, new Dictionary<string, HybridDatabase>());
+                    FactoryCache.Add(alias, new Dictionary<string, HybridDatabase>());
                 }
 
                 // Two callers that missed the cache together both get here; the later one is kept.
-                ConfigCache[alias][assembly.FullName] = (HybridDatabase)result;
+                FactoryCache[alias][assembly.FullName] = result;
             }
         }
 
@@ -132,9 +132,9 @@ namespace Solvivia.Framework.Data
             HybridDatabase result = null;
             lock (sm_syncObject)
             {
-                if (ConfigCache.ContainsKey(alias))
+                if (FactoryCache.ContainsKey(alias))
                 {
-                    ConfigCache[alias].TryGetValue(assemblyName, out result);
+                    FactoryCache[alias].TryGetValue(assemblyName, out result);
                 }
             }
             // A stored null counts as a miss.
