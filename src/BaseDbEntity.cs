@@ -25,15 +25,13 @@ namespace Solvivia.Framework.Data
                 session.Save(this);
                 session.Flush();
             }
-            catch (ADOException ex)
+            catch (ADOException)
             {
-                string exs = ex.Message;
-
                 session.Evict(this);
                 session.Update(this);
                 session.Flush();
             }
-            catch (HibernateException hex)
+            catch (HibernateException)
             {
                 session.Evict(this);
                 session.Update(this);
@@ -48,13 +46,13 @@ namespace Solvivia.Framework.Data
                 session.Update(this);
                 session.Flush();
             }
-            catch (ADOException aex)
+            catch (ADOException)
             {
                 session.Evict(this);
                 session.Save(this);
                 session.Flush();
             }
-            catch (HibernateException hex)
+            catch (HibernateException)
             {
                 session.Evict(this);
                 session.Save(this);
