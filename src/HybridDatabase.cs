@@ -207,7 +207,7 @@ namespace Solvivia.Framework.Data
                         selectCommand.Connection = m_sqlDatabase.CreateConnection();
                     }
 
-                    ((IDbDataAdapter)adapter).SelectCommand = selectCommand;
+                    adapter.SelectCommand = selectCommand;
 
                     adapter.Fill(dataTable);
                     if (ownConnection)
@@ -477,13 +477,11 @@ namespace Solvivia.Framework.Data
         /// </summary>
         public T LoadEntityByID<T>(object id) where T:BaseDbEntity
         {
-            ISession session = (ISession)OpenSession();
+            ISession session = OpenSession();
 
             try
             {
-                T entity = (T)session.Get<T>(id);
-
-                return entity;
+                return session.Get<T>(id);
             }
             catch (Exception ex)
             {
@@ -531,9 +529,7 @@ namespace Solvivia.Framework.Data
                     query = query.SetParameter(index, parameters[index]);
                 }
 
-                IList<T> rows = query.List<T>();
-
-                return rows;
+                return query.List<T>();
             }
             catch (Exception ex)
             {
@@ -567,9 +563,7 @@ namespace Solvivia.Framework.Data
         {
             try
             {
-                ISession session = m_nHibernateDbProvider.OpenNewSession();
-
-                return session;
+                return m_nHibernateDbProvider.OpenNewSession();
             }
             catch (Exception ex)
             {
