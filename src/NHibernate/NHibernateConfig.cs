@@ -63,17 +63,17 @@ namespace Solvivia.Framework.Data.NHibernate
         {
             // Reads the application's own config file. A missing alias throws
             // ConfigurationErrorsException.
-            ConnectionStringSettings _connectionStringSettings = ConfigurationManager.ConnectionStrings[alias];
+            ConnectionStringSettings connectionStringSettings = ConfigurationManager.ConnectionStrings[alias];
 
-            if (_connectionStringSettings == null)
+            if (connectionStringSettings == null)
             {
                 throw new ConfigurationErrorsException(string.Format(DataResources.Config_NoConnectionStringForAlias, alias));
             }
 
-            return CreateConfig(alias, assembly, _connectionStringSettings);
+            return CreateConfig(alias, assembly, connectionStringSettings);
         }
 
-        private static global::NHibernate.Cfg.Configuration CreateConfig(string alias, Assembly assembly, ConnectionStringSettings _connectionStringSettings)
+        private static global::NHibernate.Cfg.Configuration CreateConfig(string alias, Assembly assembly, ConnectionStringSettings connectionStringSettings)
         {
             bool foundInCache;
 
@@ -92,20 +92,20 @@ namespace Solvivia.Framework.Data.NHibernate
             // configured text is used as it stands.
             bool.TryParse(ConfigurationManager.AppSettings["connStringEncrypted"], out encrypted);
 
-            string connString = _connectionStringSettings.ConnectionString;
+            string connString = connectionStringSettings.ConnectionString;
 
             if (encrypted)
             {
                 // When the flag is true, the configured value goes through
                 // EncryptedConnectionString and its ToString result is used.
-                connString = new EncryptedConnectionString(_connectionStringSettings.ConnectionString).ToString();
+                connString = new EncryptedConnectionString(connectionStringSettings.ConnectionString).ToString();
             }
 
             result.Properties.Add("connection.connection_string", connString);
 
-            if (!string.IsNullOrEmpty(_connectionStringSettings.ProviderName))
+            if (!string.IsNullOrEmpty(connectionStringSettings.ProviderName))
             {
-                string provider = _connectionStringSettings.ProviderName;
+                string provider = connectionStringSettings.ProviderName;
 
                 // Only SqlClient and OracleClient are mapped, and their names are compared
                 // case-insensitively. Any other provider, or none, throws with the connection
@@ -122,12 +122,12 @@ namespace Solvivia.Framework.Data.NHibernate
                 }
                 else
                 {
-                    throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHibernateUnknownDialect, _connectionStringSettings.Name));
+                    throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHibernateUnknownDialect, connectionStringSettings.Name));
                 }
             }
             else
             {
-                throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHibernateNoDialect, _connectionStringSettings.Name));
+                throw new ConfigurationErrorsException(string.Format(DataResources.Config_NHibernateNoDialect, connectionStringSettings.Name));
             }
 
             // DriverConnectionProvider opens connections from the connection string set above.
